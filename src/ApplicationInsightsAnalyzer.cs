@@ -165,6 +165,13 @@ namespace Nuggets.Analytics
 
         public void TrackSocial(string action, string network, string target = null)
         {
+            // Application Insights has no social type, so the action is sent as a custom event.
+            Dictionary<string, string> properties = new Dictionary<string, string>
+            {
+                {"Network", network},
+                {"Target", target},
+            };
+            tc.TrackEvent(action, properties);
         }
 
         public void TrackTimedEvent(string category, string variable, TimeSpan timespan, string label = null)
