@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.ExceptionServices;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
@@ -76,11 +77,13 @@ namespace Nuggets.Analytics
         {
             try
             {
-                // Only flushes, so tracking still works after a UI-thread exception. Any failure
-                // is swallowed so the handler itself never throws.
+                // Handling this event stops the crash, so the exception is recorded and flushed
+                // here, then thrown again. A failure to record it is swallowed.
+                TrackException(e.Exception, true, true);
                 tc.Flush();
             }
             catch { }
+            ExceptionDispatchInfo.Capture(e.Exception).Throw();
         }
 
         private void CurrentDomainOnProcessExit(object sender, EventArgs eventArgs)
@@ -216,8 +219,9 @@ namespace Nuggets.Analytics
         public void TrackTrace(string message, TraceEventType type)
         {
             // Levels are matched by name, so only Critical, Error, Warning, Information and
-            // Verbose map. Other values, such as Start or Stop, make Enum.Parse throw.
-            tc.TrackTrace(message, (SeverityLevel)Enum.Parse(typeof(SeverityLevel), type.ToString("G")));
+            // Verbose map. Other values, such as Start or Stop, are sent as Verbose.
+            SeverityLevel level;
+            tc.TrackTrace(message, Enum.TryParse(type.ToString("G"), out level) ? level : SeverityLevel.Verbose);
         }
 
         #endregion
@@ -245,6 +249,9 @@ namespace Nuggets.Analytics
                     // NullReferenceException.
                     if (tc != null) tc.Flush();
                     tc = null;
+                    Application.ThreadException -= ApplicationOnThreadException;
+                    AppDomain.CurrentDomain.UnhandledException -= CurrentDomainOnUnhandledException;
+                    AppDomain.CurrentDomain.ProcessExit -= CurrentDomainOnProcessExit;
                 }
             }
 

@@ -127,20 +127,23 @@ namespace Nuggets.Analytics.Tests
         }
 
         [Fact]
-        public void TrackTraceMapsLevelsAndRejectsOthers()
+        public void TrackTraceMapsLevelsAndOthersToVerbose()
         {
             IAnalyzer analyzer = Make();
             analyzer.TrackTrace("Low disk", TraceEventType.Warning);
+            analyzer.TrackTrace("Begin", TraceEventType.Start);
             Assert.Equal(SeverityLevel.Warning, Item<TraceTelemetry>().SeverityLevel);
-            Assert.Throws<ArgumentException>(() => analyzer.TrackTrace("Begin", TraceEventType.Start));
+            Assert.Equal(SeverityLevel.Verbose, Item<TraceTelemetry>(1).SeverityLevel);
         }
 
         [Fact]
         public void DisposeFlushesAndEndsTracking()
         {
             ApplicationInsightsAnalyzer analyzer = Make();
+            Assert.Throws<InvalidOperationException>(() => Application.OnThreadException(new InvalidOperationException("Boom")));
+            Assert.Equal("0", Item<ExceptionTelemetry>().Properties["HandledAt"]);
             analyzer.Dispose();
-            Assert.Equal(1, channel.Flushes);
+            Assert.Equal(2, channel.Flushes);
             Assert.Throws<NullReferenceException>(() => analyzer.TrackScreenView("Main"));
         }
     }
